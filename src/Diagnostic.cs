@@ -270,8 +270,9 @@ namespace CyvaNex.ErrorReporter
                 var sys = new Dictionary<string, object>();
 
                 // ── SYSTÉM A HW ──
-                var cs = new ManagementObjectSearcher("SELECT Manufacturer, Model, TotalPhysicalMemory FROM Win32_ComputerSystem")
-                    .Get().Cast<ManagementObject>().FirstOrDefault();
+                using var csSearcher = new ManagementObjectSearcher("SELECT Manufacturer, Model, TotalPhysicalMemory FROM Win32_ComputerSystem");
+                using var csResults = csSearcher.Get();
+                var cs = csResults.Cast<ManagementObject>().FirstOrDefault();
                 if (cs != null)
                 {
                     sys["Manufacturer"] = cs["Manufacturer"];
@@ -282,8 +283,9 @@ namespace CyvaNex.ErrorReporter
                 }
 
                 // ── OS INFO ──
-                var os = new ManagementObjectSearcher("SELECT Caption, Version, BuildNumber, OSArchitecture, LastBootUpTime FROM Win32_OperatingSystem")
-                    .Get().Cast<ManagementObject>().FirstOrDefault();
+                using var osSearcher = new ManagementObjectSearcher("SELECT Caption, Version, BuildNumber, OSArchitecture, LastBootUpTime FROM Win32_OperatingSystem");
+                using var osResults = osSearcher.Get();
+                var os = osResults.Cast<ManagementObject>().FirstOrDefault();
                 if (os != null)
                 {
                     sys["OS_Caption"] = os["Caption"];
@@ -298,8 +300,9 @@ namespace CyvaNex.ErrorReporter
                 }
 
                 // ── CPU ──
-                var cpu = new ManagementObjectSearcher("SELECT Name, NumberOfCores, NumberOfLogicalProcessors, MaxClockSpeed FROM Win32_Processor")
-                    .Get().Cast<ManagementObject>().FirstOrDefault();
+                using var cpuSearcher = new ManagementObjectSearcher("SELECT Name, NumberOfCores, NumberOfLogicalProcessors, MaxClockSpeed FROM Win32_Processor");
+                using var cpuResults = cpuSearcher.Get();
+                var cpu = cpuResults.Cast<ManagementObject>().FirstOrDefault();
                 if (cpu != null)
                 {
                     sys["CPU_Name"] = cpu["Name"];
@@ -312,7 +315,9 @@ namespace CyvaNex.ErrorReporter
                 var ramModules = new List<object>();
                 // One entry per installed memory module. Capacity is a ulong in bytes, so
                 // 8,589,934,592 gives 8192 MB.
-                foreach (ManagementObject ram in new ManagementObjectSearcher("SELECT Capacity, Speed, Manufacturer FROM Win32_PhysicalMemory").Get())
+                using var ramSearcher = new ManagementObjectSearcher("SELECT Capacity, Speed, Manufacturer FROM Win32_PhysicalMemory");
+                using var ramResults = ramSearcher.Get();
+                foreach (ManagementObject ram in ramResults)
                 {
                     ramModules.Add(new
                     {
@@ -328,7 +333,9 @@ namespace CyvaNex.ErrorReporter
                 // DriveType 3 keeps local fixed disks only. Integer division truncates, so
                 // 255,000,000,000 bytes gives 237 GB, and a null Size or FreeSpace makes the
                 // unboxing throw and ends the section.
-                foreach (ManagementObject disk in new ManagementObjectSearcher("SELECT DeviceID, Size, FreeSpace, FileSystem FROM Win32_LogicalDisk WHERE DriveType = 3").Get())
+                using var diskSearcher = new ManagementObjectSearcher("SELECT DeviceID, Size, FreeSpace, FileSystem FROM Win32_LogicalDisk WHERE DriveType = 3");
+                using var diskResults = diskSearcher.Get();
+                foreach (ManagementObject disk in diskResults)
                 {
                     disks.Add(new
                     {
@@ -344,7 +351,9 @@ namespace CyvaNex.ErrorReporter
                 var nics = new List<object>();
                 // Only adapters with IP enabled are listed. IPAddress is a string array that can
                 // mix IPv4 and IPv6, and the "as" cast yields null when WMI gives no array.
-                foreach (ManagementObject nic in new ManagementObjectSearcher("SELECT Description, MACAddress, IPAddress FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled = TRUE").Get())
+                using var nicSearcher = new ManagementObjectSearcher("SELECT Description, MACAddress, IPAddress FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled = TRUE");
+                using var nicResults = nicSearcher.Get();
+                foreach (ManagementObject nic in nicResults)
                 {
                     nics.Add(new
                     {
@@ -367,14 +376,14 @@ namespace CyvaNex.ErrorReporter
             {
                 // Reads the whole Application log and keeps Error entries from the last six hours
                 // whose source matches the app, .NET Runtime or Application Error. Only the first
-                // non-empty line of each message is kept, and First throws on an empty message,
-                // which ends the section.
-                var recent = new EventLog("Application")
+                // non-empty line of each message is kept, or null for an empty message.
+                using var appLog = new EventLog("Application");
+                var recent = appLog
                      .Entries.Cast<EventLogEntry>()
                     .Where(e => e.EntryType == EventLogEntryType.Error &&
                                 e.TimeGenerated > DateTime.Now.AddHours(-6) &&
                                 (e.Source.Contains("ZALDENEX App") || e.Source.Contains(".NET Runtime") || e.Source == "Application Error"))
-                    .Select(e => new { Time = e.TimeGenerated, e.Source, Message = e.Message.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).First() })
+                    .Select(e => new { Time = e.TimeGenerated, e.Source, Message = e.Message.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() })
                     .ToList();
                 report["RecentEventErrors"] = recent;
             }
@@ -423,16 +432,17 @@ namespace CyvaNex.ErrorReporter
 
 
             // 3️⃣.4️⃣ Loaded assemblies
-            var loadedAsm = new List<string>();
-            // Both lists start empty and are stored by reference, so the report holds only
-            // assemblies loaded or failing to resolve after these handlers are attached and before
-            // serialization. Each RunDiag call adds another pair of handlers that stay registered
-            // after it returns.
+            var loadedAsm = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetName().Name).ToList();
+            // Both lists are stored by reference, so the report holds the assemblies already
+            // loaded, plus those loaded or failing to resolve while the later probes run. The
+            // handlers are removed again just before serialization.
             var unresolved = new List<string>();
-            AppDomain.CurrentDomain.AssemblyLoad += (_, e) => loadedAsm.Add(e.LoadedAssembly.GetName().Name);
+            AssemblyLoadEventHandler onLoad = (_, e) => loadedAsm.Add(e.LoadedAssembly.GetName().Name);
+            AppDomain.CurrentDomain.AssemblyLoad += onLoad;
             // Returning null means the handler only records the name and does not supply an
             // assembly.
-            AppDomain.CurrentDomain.AssemblyResolve += (_, args) => { unresolved.Add(args.Name); return null; };
+            ResolveEventHandler onResolve = (_, args) => { unresolved.Add(args.Name); return null; };
+            AppDomain.CurrentDomain.AssemblyResolve += onResolve;
             report["LoadedAssemblies"] = loadedAsm;
             report["UnresolvedAssemblies"] = unresolved;
 
@@ -455,8 +465,9 @@ namespace CyvaNex.ErrorReporter
                 List<object> gpus = new List<object>();
                 // WMI returns one entry per video adapter, including virtual display adapters.
                 using (var mos = new ManagementObjectSearcher("SELECT Name, DriverVersion FROM Win32_VideoController"))
+                using (var gpuResults = mos.Get())
                 {
-                    foreach (var gpu in mos.Get())
+                    foreach (var gpu in gpuResults)
                     {
                         gpus.Add(new { Name = gpu["Name"], DriverVersion = gpu["DriverVersion"] });
                     }
@@ -539,7 +550,7 @@ namespace CyvaNex.ErrorReporter
                 {
                     try
                     {
-                        var sc = new ServiceController(name);
+                        using var sc = new ServiceController(name);
                         // Reading Status is what queries the service, so an unknown service name
                         // throws here rather than in the constructor.
                         svcReport.Add(new { Service = name, Status = sc.Status.ToString() });
@@ -549,10 +560,9 @@ namespace CyvaNex.ErrorReporter
                 report["CriticalServices"] = svcReport;
 
                 // 2) Posledné Warning/Error z System logu (1 deň)
-                var sysLog = new System.Diagnostics.EventLog("System");
-                // Keeps System log warnings and errors from the last 24 hours. Indexing [0] throws
-                // on an empty message, which ends this section after CriticalServices has already
-                // been stored.
+                using var sysLog = new System.Diagnostics.EventLog("System");
+                // Keeps System log warnings and errors from the last 24 hours, with the first
+                // non-empty line of each message, or null for an empty message.
                 var sysEvents = sysLog.Entries.Cast<EventLogEntry>()
                               .Where(e => (e.EntryType == EventLogEntryType.Error ||
                                            e.EntryType == EventLogEntryType.Warning) &&
@@ -562,7 +572,7 @@ namespace CyvaNex.ErrorReporter
                                   Time = e.TimeGenerated,
                                   Type = e.EntryType.ToString(),
                                   Source = e.Source,
-                                  Message = e.Message.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)[0]
+                                  Message = e.Message.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()
                               })
                               .ToList();
                 report["SystemLog"] = sysEvents;
@@ -572,7 +582,7 @@ namespace CyvaNex.ErrorReporter
                 {
                     // The update service is queried again with its own try, so a failure here does
                     // not stop the reboot check.
-                    var wu = new ServiceController("wuauserv");
+                    using var wu = new ServiceController("wuauserv");
                     report["WindowsUpdateService"] = wu.Status.ToString();
                 }
                 catch (Exception ex)
@@ -589,6 +599,9 @@ namespace CyvaNex.ErrorReporter
             {
                 report["OSDeepScanError"] = ex.ToString();
             }
+
+            AppDomain.CurrentDomain.AssemblyLoad -= onLoad;
+            AppDomain.CurrentDomain.AssemblyResolve -= onResolve;
 
             // 4️⃣ Uloženie JSON reportu
             var diagnosticContent = Newtonsoft.Json.JsonConvert.SerializeObject(report, Newtonsoft.Json.Formatting.Indented);
