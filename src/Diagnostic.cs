@@ -89,7 +89,7 @@ namespace CyvaNex.ErrorReporter
             // Filled by the per-screen loop further down and stored only after that loop ends.
             List<Dictionary<string, object>> screens = new List<Dictionary<string, object>>();
 
-            // ----------- 3️⃣.1️⃣ Self analysis -----------
+            // ----------- Self analysis -----------
             try
             {
                 // The path is used for the file size, the version info, the last-write time and
@@ -154,7 +154,7 @@ namespace CyvaNex.ErrorReporter
                 report["SelfAnalysisError"] = exSelf.ToString();
             }
 
-            // ----------- 3️⃣.2️⃣ Assembly bindings + signatures -----------
+            // ----------- Assembly bindings + signatures -----------
             try
             {
                 // The executing assembly is the managed .dll started by an .exe host, so the path
@@ -176,7 +176,7 @@ namespace CyvaNex.ErrorReporter
             }
 
 
-            // ----------- 3️⃣.3️⃣ Multi-Monitor + DPI -----------
+            // ----------- Multi-Monitor + DPI -----------
 
             foreach (var s in Screen.AllScreens)
             {
@@ -431,7 +431,7 @@ namespace CyvaNex.ErrorReporter
             catch (Exception ex) { report["ConfigAclError"] = ex.ToString(); }
 
 
-            // 3️⃣.4️⃣ Loaded assemblies
+            // Loaded assemblies
             var loadedAsm = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetName().Name).ToList();
             // Both lists are stored by reference, so the report holds the assemblies already
             // loaded, plus those loaded or failing to resolve while the later probes run. The
@@ -603,7 +603,7 @@ namespace CyvaNex.ErrorReporter
             AppDomain.CurrentDomain.AssemblyLoad -= onLoad;
             AppDomain.CurrentDomain.AssemblyResolve -= onResolve;
 
-            // 4️⃣ Uloženie JSON reportu
+            // Uloženie JSON reportu
             var diagnosticContent = Newtonsoft.Json.JsonConvert.SerializeObject(report, Newtonsoft.Json.Formatting.Indented);
             // The file name is fixed, so each run overwrites the previous report in the log
             // folder.
