@@ -116,7 +116,7 @@ namespace CyvaNex.ErrorReporter
 
                 int openFormsCount = Application.OpenForms.Count; // Dôležité pre ZALDENEX: Ukazuje, ktoré okná sú otvorené → môže to súvisieť s UI bugom.
                 // Counts only the direct children of the main form, not nested controls.
-                int mainControls = ((Mainframe)mainframe).Controls.Count; // Hovorí nám, aký veľký UI strom máme
+                int mainControls = mainframe.Controls.Count; // Hovorí nám, aký veľký UI strom máme
 
 
                 // PointerSizeBits follows from IntPtr.Size: 8 bytes gives 64 and 4 bytes gives 32.
