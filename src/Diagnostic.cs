@@ -413,8 +413,8 @@ namespace CyvaNex.ErrorReporter
                 string userCfg = (report.ContainsKey("ConfigFilePath")) ? (string)report["ConfigFilePath"] : null;
                 if (userCfg != null && File.Exists(userCfg))
                 {
-                    var di = new FileInfo(userCfg);
-                    var acl = di.GetAccessControl();
+                    var fileInfo = new FileInfo(userCfg);
+                    var acl = fileInfo.GetAccessControl();
                     // Includes both explicit and inherited rules, with identities translated to
                     // account names such as DOMAIN\User.
                     report["ConfigFileACLs"] = acl.GetAccessRules(true, true, typeof(NTAccount))
